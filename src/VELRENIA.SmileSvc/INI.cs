@@ -56,8 +56,7 @@ namespace VELRENIA.SmileSvc
     }
 
     public static string GetIniSetting(string FileName, string Section, string Key) {
-      StringBuilder sb = new StringBuilder();
-      sb.Append(new string(' ', 1024));
+      StringBuilder sb = new StringBuilder(new string(' ', 1024));
       GetPrivateProfileString(Section, Key, "", sb, sb.Length, FileName);
       return sb.ToString();      
     }

@@ -20,9 +20,11 @@ namespace VELRENIA.SmileSvc
 
 		private void InitTasks()
 		{
-			_Tasks = new Task[2];
+			_Tasks = new Task[4];
 			_Tasks[0] = new TaskEmailer();
 			_Tasks[1] = new TaskBackup();
+			_Tasks[2] = new TaskSMS();
+			_Tasks[3] = new TaskPostCodeUpdate();
 		}
 
 		private void InitializeComponent()

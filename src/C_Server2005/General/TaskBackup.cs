@@ -103,10 +103,10 @@ namespace VELRENIA.SmileSvc
 
 			try
 			{
-				OleDbCommand		cmdMain;
-				OleDbConnection		conn;
+				SqlCommand		cmdMain;
+				SqlConnection		conn;
 				
-				conn = GT.NewOleDBConnection(false);
+				conn = GT.NewConnection(false);
 				if (conn == null)
 				{
 					GTLog.Append("TaskBackup.BackupDatabase exited as oledb connectio is null.", true, true);
@@ -116,7 +116,7 @@ namespace VELRENIA.SmileSvc
 				{
 					GTLog.Append("TaskBackup.BackupDatabase creating dir " + BackupDir, true, true);
  					Main = "EXEC dbo.FileCreateDir " + GTData.SQLQuote(BackupDir);
-					cmdMain = new OleDbCommand(Main, conn);
+					cmdMain = new SqlCommand(Main, conn);
 					cmdMain.ExecuteNonQuery();
 
 					

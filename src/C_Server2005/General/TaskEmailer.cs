@@ -23,7 +23,10 @@ namespace VELRENIA.SmileSvc
 
 
 				if(sett.EmailServiceEnabled == false)
+				{
                     GTLog.Append("TaskEmailer.Run exited as email is disabled", true, true);
+					return;
+				}
 
 
                 MessageCentre.EmailSend(Conn);

@@ -15,6 +15,7 @@ namespace VELRENIA.SmileSvc
 			if (GT.Settings.PostcodeServiceEnabled == false)
 			{
 				GTLog.Append("TaskPostCodeUpdate.Run exited as postcode service not active.", true, true);
+				return;
 			}
 
 			_Stop = false;
