@@ -11,7 +11,7 @@ build:
 
 standins:
 	install -m 644 src/smile.ini /usr/share/smile.ini
-	mkdir -p $(RUN)/Maildir
+	mkdir -p $(RUN)
 	$(PYTHON) stubs/sqlserver.py 14330 $(RUN)/data src/Smile.sql > $(RUN)/sqlserver.log 2>&1 & echo $$! > $(RUN)/sqlserver.pid
 	$(PYTHON) stubs/gorgeous.py 18630 $(RUN)/sms.txt stubs/postcodes.csv > $(RUN)/gorgeous.log 2>&1 & echo $$! > $(RUN)/gorgeous.pid
 	$(PYTHON) -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox $(RUN)/Maildir > $(RUN)/smtp.log 2>&1 & echo $$! > $(RUN)/smtp.pid

@@ -133,7 +133,8 @@ class Server(socketserver.ThreadingTCPServer):
                 if m:
                     self.procs[m.group(1).lower()] = (re.findall(r'@(\w+)', m.group(2)), m.group(3).strip())
                 elif batch:
-                    batch = re.sub(r'\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)', 'INTEGER', batch, flags=re.I)
+                    batch = re.sub(r'\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)([^,]*PRIMARY KEY)',
+                                   r'INTEGER\1 AUTOINCREMENT', batch, flags=re.I)
                     self.tables.append(re.sub(r'\(\s*max\s*\)', '', batch, flags=re.I))
 
     def open(self, database):

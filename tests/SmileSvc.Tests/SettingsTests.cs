@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -7,17 +6,12 @@ namespace VELRENIA.SmileSvc.Tests
 {
 	public class SettingsTests
 	{
-		public SettingsTests()
-		{
-			Directory.CreateDirectory("C:\\");
-		}
-
 		[Fact]
 		public void ReadsSmileIni()
 		{
 			Settings sett = new Settings();
-			Assert.Equal("Smile", sett.DatabaseName);
 			Assert.Equal("127.0.0.1", sett.DatabaseServer);
+			Assert.Equal("Smile", sett.DatabaseName);
 			Assert.False(sett.DatabaseIntegratedSecurity);
 		}
 
@@ -25,14 +19,12 @@ namespace VELRENIA.SmileSvc.Tests
 		public void ConfigValueIsWrittenChangedAndDeleted()
 		{
 			Settings sett = new Settings();
-			sett.EmailName = "Front Desk";
-			Assert.Equal("Front Desk", new Settings().EmailName);
-			sett.EmailName = "Reception";
-			Assert.Equal("Reception", new Settings().EmailName);
-			sett.BackupCount = 3;
-			sett.BackupCount = 0;
-			sett.EmailName = "";
-			Assert.Equal("", new Settings().EmailName);
+			sett.BackupDir = "/srv/backup";
+			Assert.Equal("/srv/backup", new Settings().BackupDir);
+			sett.BackupDir = "/srv/other";
+			Assert.Equal("/srv/other", new Settings().BackupDir);
+			sett.BackupDir = "";
+			Assert.Equal("C:\\images", new Settings().BackupDir);
 		}
 	}
 }
