@@ -18,6 +18,7 @@ standins:
 	for port in 14330 18630 2525; do timeout 30 bash -c "until (echo > /dev/tcp/127.0.0.1/$$port) 2>/dev/null; do sleep 0.2; done"; done
 
 test: standins
+	mkdir -p '$(TESTBIN)/C:\'
 	$(PROXY) LD_LIBRARY_PATH=$(TESTBIN) dotnet test tests/SmileSvc.Tests; status=$$?; $(MAKE) stop; exit $$status
 
 start: build

@@ -8,12 +8,6 @@ namespace VELRENIA.SmileSvc.Tests
 	/// </summary>
 	static class Db
 	{
-		static Db()
-		{
-			// GTLog's folder under Mono, in the working directory
-			Directory.CreateDirectory("C:\\");
-		}
-
 		public static string RunPath(string Name)
 		{
 			return Path.GetFullPath(Path.Combine("..", "..", "..", "..", "..", "run", Name));
