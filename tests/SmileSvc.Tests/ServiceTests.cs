@@ -25,9 +25,7 @@ namespace VELRENIA.SmileSvc.Tests
 		[Fact]
 		public void StartPauseContinueStop()
 		{
-			Settings sett = new Settings();
-			sett.SMSEnabled = true;
-			sett.BackupEnabled = false;
+			new Settings().SMSEnabled = true;
 			Db.Execute("DELETE FROM tblMessage");
 			int first = Db.AddMessage(enumMessageFolder.Outbox, enumMessageType.SMS, "0400000001", "Started");
 			SmileService service = new SmileService();
