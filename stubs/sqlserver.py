@@ -191,12 +191,12 @@ class Handler(socketserver.StreamRequestHandler):
             if status & 0x01:
                 return kind, first, data
 
-    def send(self, payload, kind=0x04):
+    def send(self, payload):
         size = PACKET_SIZE - 8
         chunks = [payload[i:i + size] for i in range(0, len(payload), size)] or [b'']
         for n, chunk in enumerate(chunks):
             last = n == len(chunks) - 1
-            self.wfile.write(struct.pack('>BBHHBB', kind, 1 if last else 0, len(chunk) + 8, 0, (n + 1) & 255, 0) + chunk)
+            self.wfile.write(struct.pack('>BBHHBB', 0x04, 1 if last else 0, len(chunk) + 8, 0, (n + 1) & 255, 0) + chunk)
         self.wfile.flush()
 
     def prelogin(self):
