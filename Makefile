@@ -19,6 +19,7 @@ standins:
 
 test: standins
 	mkdir -p '$(TESTBIN)/C:\'
+	dotnet restore tests/SmileSvc.Tests
 	$(PROXY) LD_LIBRARY_PATH=$(TESTBIN) dotnet test tests/SmileSvc.Tests; status=$$?; $(MAKE) stop; exit $$status
 
 start: build
