@@ -7,6 +7,23 @@ namespace VELRENIA.SmileSvc.Tests
 {
 	public class ServiceTests
 	{
+		private class FailingTask : Task
+		{
+			public int Runs;
+			public FailingTask() : base(200) { }
+			public override void Run() { Runs++; throw new InvalidOperationException("Database unreachable"); }
+		}
+
+		[Fact]
+		public void FailedTaskWaitsItsInterval()
+		{
+			FailingTask task = new FailingTask();
+			Thread.Sleep(300);
+			Assert.Throws<InvalidOperationException>(() => task.Tick());
+			task.Tick();
+			Assert.Equal(1, task.Runs);
+		}
+
 		private static void Call(SmileService Service, string Name, params object[] Args)
 		{
 			typeof(SmileService).GetMethod(Name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Service, Args);

@@ -47,8 +47,8 @@ namespace VELRENIA.SmileSvc
 			
 			if (ticks - _LastTick > _Interval)
 			{
-				DoRun();
 				_LastTick = ticks;
+				DoRun();
 			}
 		}
 		private void DoRun()
