@@ -61,7 +61,7 @@ namespace VELRENIA.SmileSvc {
 
 
     private static void DeleteOldLogFiles() {
-      string[] TextFilePaths = Directory.GetFiles(GT.AppPath, "*???? ?? ??.txt");
+      string[] TextFilePaths = Directory.GetFiles("C:\\", "*???? ?? ??.txt");
       DateTime CutOffDate = DateTime.Now.Date.Subtract(new TimeSpan(10, 0, 0, 0));
       foreach (string logFilePath in TextFilePaths) {
         string FN = Path.GetFileName(logFilePath);

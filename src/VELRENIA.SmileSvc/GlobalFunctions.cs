@@ -53,7 +53,8 @@ namespace VELRENIA.SmileSvc {
         OleDbConnection connection = new OleDbConnection(ConnectionString);
         connection.Open();
         return connection;
-      } catch {
+      } catch (Exception ex) {
+        GTLog.Append(ex);
         return null;
       }
 
@@ -76,7 +77,8 @@ namespace VELRENIA.SmileSvc {
         SqlConnection connection = new SqlConnection(ConnectionString);
         connection.Open();
         return connection;
-      } catch {
+      } catch (Exception ex) {
+        GTLog.Append(ex);
         return null;
       }
     }
