@@ -43,23 +43,32 @@ namespace VELRENIA.SmileSvc
             SqlTransaction trans = conn.BeginTransaction(IsolationLevel.ReadUncommitted);
             SPPostCodeUpdate SPUpdate = new SPPostCodeUpdate(conn, trans);
 
-            foreach(Gorgeous.PostCode P in Info.PostCodes)
+            try
             {
-                SPUpdate.UpdatePostCode(P.ID, P.PostCodeName, P.Suburb, P.StateCode, P.StateName, P.Category, P.Deleted);
-
-                if (Status != null) 
+                foreach(Gorgeous.PostCode P in Info.PostCodes)
                 {
-                    j++;
-                    i++;
-                    if (i > 50)
+                    SPUpdate.UpdatePostCode(P.ID, P.PostCodeName, P.Suburb, P.StateCode, P.StateName, P.Category, P.Deleted);
+
+                    if (Status != null) 
                     {
-                        Status((j*100)/Count,ref Cancel);
-                        if (Cancel) 
+                        j++;
+                        i++;
+                        if (i > 50)
                         {
-                            break;
+                            Status((j*100)/Count,ref Cancel);
+                            if (Cancel) 
+                            {
+                                break;
+                            }
                         }
                     }
                 }
+            }
+            catch
+            {
+                trans.Rollback();
+                conn.Close();
+                throw;
             }
 
             if (Cancel) 
