@@ -30,11 +30,14 @@ namespace VELRENIA.SmileSvc.Tests
 			int high = Db.AddMessage(enumMessageFolder.Outbox, enumMessageType.Email, "patient@example.com", "Reminder " + _Tag);
 			Db.Execute("UPDATE tblMessage SET MessagePriorityID = 2 WHERE ID = " + high);
 			byte[] data = { 0, 1, 2, 250, 251, 252, 65, 66 };
+			byte[] other = { 9, 8, 7, 200, 201, 202 };
 			using (SqlConnection conn = GT.NewConnection())
 			using (SqlCommand cmd = new SqlCommand("INSERT INTO tblMessageAttachment (MessageID, Name, Data) VALUES (@ID, 'xray.bin', @Data)", conn))
 			{
 				cmd.Parameters.AddWithValue("@ID", high);
 				cmd.Parameters.AddWithValue("@Data", data);
+				cmd.ExecuteNonQuery();
+				cmd.Parameters["@Data"].Value = other;
 				cmd.ExecuteNonQuery();
 			}
 			int plain = Db.AddMessage(enumMessageFolder.Outbox, enumMessageType.Email, "other@example.com", "Invoice " + _Tag);
@@ -51,6 +54,7 @@ namespace VELRENIA.SmileSvc.Tests
 			Assert.Contains("Body of Reminder " + _Tag, first);
 			Assert.Contains("X-Priority: 1", first);
 			Assert.Contains(Convert.ToBase64String(data), first);
+			Assert.Contains(Convert.ToBase64String(other), first);
 			string second = mails.Single(m => m.Contains("Subject: Invoice " + _Tag));
 			Assert.Contains("copy@example.com", second);
 			Assert.Equal((int)enumMessageFolder.SentItems, Db.Message(high, "MessageFolderID"));
