@@ -34,7 +34,7 @@ namespace VELRENIA.SmileSvc.Tests
 		[Fact]
 		public void BacksUpAndKeepsTheNewest()
 		{
-			foreach (string old in new string[] { "Smile2020-01-01 01-00-00.bak", "Smile2020-01-02 01-00-00.bak", "Smile2020-01-03 01-00-00.bak", "notes.txt" })
+			foreach (string old in new string[] { "Smile2020-01-01 01-00-00.bak", "Smile2020-01-02 01-00-00.bak", "Smile2020-01-03 01-00-00.bak", "SmileTest2020-01-01 01-00-00.bak", "notes.txt" })
 			{
 				File.WriteAllText(Path.Combine(_Dir, old), old);
 			}
@@ -44,10 +44,11 @@ namespace VELRENIA.SmileSvc.Tests
 			TasksBeforeBackupTime(1)[0].Run();
 
 			string[] files = Directory.GetFiles(_Dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
-			Assert.Equal(3, files.Length);
+			Assert.Equal(4, files.Length);
 			Assert.Equal("Smile2020-01-03 01-00-00.bak", files[0]);
 			Assert.Matches(@"^Smile\d{4}-\d\d-\d\d \d\d-\d\d-\d\d\.bak$", files[1]);
-			Assert.Equal("notes.txt", files[2]);
+			Assert.Equal("SmileTest2020-01-01 01-00-00.bak", files[2]);
+			Assert.Equal("notes.txt", files[3]);
 			string backup = Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(_Dir, files[1])));
 			Assert.StartsWith("SQLite format 3", backup);
 			Assert.Contains(marker, backup);

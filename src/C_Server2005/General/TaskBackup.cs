@@ -193,7 +193,7 @@ namespace VELRENIA.SmileSvc
 						{
 							string	fileName;
 							fileName = rdrFiles["subdirectory"].ToString();
-							if (fileName.StartsWith(DatabaseName))
+							if (fileName.StartsWith(DatabaseName) && fileName.Length == (DatabaseName + "yyyy-MM-dd HH-mm-ss.bak").Length)
 							{
 								bf = new BackupFile(fileName);
 								if (bf.BackupDateTime > DateTime.MinValue)
