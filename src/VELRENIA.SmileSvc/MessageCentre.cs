@@ -81,7 +81,7 @@ namespace VELRENIA.SmileSvc {
 
                     while (reader.Read()) {
                         string FileName = System.IO.Path.GetFileName(reader["Name"].ToString());
-                        string FullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.Combine(TempPath, reader["ID"].ToString()), FileName));
+                        string FullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(TempPath, reader["ID"].ToString(), FileName));
                         string BasePath = System.IO.Path.GetFullPath(TempPath) + System.IO.Path.DirectorySeparatorChar;
                         if (!FullPath.StartsWith(BasePath, StringComparison.OrdinalIgnoreCase)) {
                             throw new IOException("Invalid attachment file name: " + reader["Name"].ToString());
