@@ -312,15 +312,15 @@ namespace VELRENIA.SmileSvc
 		private string ReadValue(string Code, string DefaultValue)
 		{
 			SqlConnection	Conn;
-			string			Main;
+			string			SQL;
 			object			Value;
 
 
 			Conn = GetConnection();
 			try 
 			{
-				Main = "SELECT [Value] FROM tblConfig WHERE Code=@Code";
-				SqlCommand	cmdMain = new SqlCommand(Main, Conn);
+				SQL = "SELECT [Value] FROM tblConfig WHERE Code=@Code";
+				SqlCommand	cmdMain = new SqlCommand(SQL, Conn);
 				cmdMain.Parameters.AddWithValue("@Code", Code);
 				Value = cmdMain.ExecuteScalar();
 				if ((Value == null) || (Value == System.DBNull.Value)) 
@@ -352,23 +352,23 @@ namespace VELRENIA.SmileSvc
 		private void WriteValue(string Code, string Value)
 		{
 			SqlConnection	Conn;
-			string			Main;
+			string			SQL;
 
 			Conn = GetConnection();
 
 			if (Value == null || Value == string.Empty)
 			{
-				Main = "DELETE FROM tblConfig WHERE Code = " + GTData.SQLQuote(Code);
+				SQL = "DELETE FROM tblConfig WHERE Code = " + GTData.SQLQuote(Code);
 			}
 			else
 			{
-				Main = "IF EXISTS(SELECT * FROM tblConfig WHERE Code=" + GTData.SQLQuote(Code) + ")\r\n";
-				Main = Main + "UPDATE tblConfig SET [Value] = " + GTData.SQLQuote(Value) + " WHERE Code=" + GTData.SQLQuote(Code)+ "\r\n";
-				Main = Main + "ELSE\r\n";
-				Main = Main + "INSERT INTO tblConfig (Code, [Value]) VALUES (" + GTData.SQLQuote(Code)+ "," + GTData.SQLQuote(Value) + ")";
+				SQL = "IF EXISTS(SELECT * FROM tblConfig WHERE Code=" + GTData.SQLQuote(Code) + ")\r\n";
+				SQL = SQL + "UPDATE tblConfig SET [Value] = " + GTData.SQLQuote(Value) + " WHERE Code=" + GTData.SQLQuote(Code)+ "\r\n";
+				SQL = SQL + "ELSE\r\n";
+				SQL = SQL + "INSERT INTO tblConfig (Code, [Value]) VALUES (" + GTData.SQLQuote(Code)+ "," + GTData.SQLQuote(Value) + ")";
 			}
 
-			SqlCommand	cmdMain = new SqlCommand(Main, Conn);
+			SqlCommand	cmdMain = new SqlCommand(SQL, Conn);
 			cmdMain.ExecuteNonQuery();
 			cmdMain.Dispose();
 

@@ -95,7 +95,7 @@ namespace VELRENIA.SmileSvc
 		public void BackupDatabase(string DatabaseName, string BackupDir, string BackupFileName)
 		{
 			string	destFile;
-			string	Main;
+			string	SQL;
 
 			destFile = Path.Combine(BackupDir,BackupFileName);			
 
@@ -115,16 +115,16 @@ namespace VELRENIA.SmileSvc
 				try
 				{
 					GTLog.Append("TaskBackup.BackupDatabase creating dir " + BackupDir, true, true);
- 					Main = "EXEC dbo.FileCreateDir " + GTData.SQLQuote(BackupDir);
-					cmdMain = new SqlCommand(Main, conn);
+ 					SQL = "EXEC dbo.FileCreateDir " + GTData.SQLQuote(BackupDir);
+					cmdMain = new SqlCommand(SQL, conn);
 					cmdMain.ExecuteNonQuery();
 
 					
-					Main = "BACKUP DATABASE [" + DatabaseName.Replace("]", "]]") + "] TO DISK";
-					Main = Main + " = " + GTData.SQLQuote(destFile);
+					SQL = "BACKUP DATABASE [" + DatabaseName.Replace("]", "]]") + "] TO DISK";
+					SQL = SQL + " = " + GTData.SQLQuote(destFile);
 
-					GTLog.Append("TaskBackup.BackupDatabase executing " + Main, true, true);
-					cmdMain.CommandText = Main;
+					GTLog.Append("TaskBackup.BackupDatabase executing " + SQL, true, true);
+					cmdMain.CommandText = SQL;
 					cmdMain.CommandTimeout = 0;
 					cmdMain.ExecuteNonQuery();
 					cmdMain.Dispose();
