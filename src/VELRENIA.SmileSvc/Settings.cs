@@ -338,7 +338,7 @@ namespace VELRENIA.SmileSvc
 			} 
 			finally
 			{
-				CloseConnnection(Conn);
+				CloseConnection(Conn);
 			}	
 		}
 
@@ -372,7 +372,7 @@ namespace VELRENIA.SmileSvc
 			cmdMain.ExecuteNonQuery();
 			cmdMain.Dispose();
 
-			CloseConnnection(Conn);
+			CloseConnection(Conn);
 		}
 
 		private DateTime ReadValueDateTime(string Code)
@@ -430,7 +430,7 @@ namespace VELRENIA.SmileSvc
 				return GT.NewConnection();
 		}
 
-		private void CloseConnnection(SqlConnection Connection)
+		private void CloseConnection(SqlConnection Connection)
 		{
 			if (_Connection == null)
 				Connection.Close();
